@@ -36,7 +36,7 @@ internal readonly struct DoorState
 	/// </summary>
 	internal DoorState Apply(DoorCommand command, bool stackStone = false) => command switch
 	{
-		DoorCommand.Restore => this.Enabled ? this : new DoorState(EnabledBit | (stackStone ? StackedStoneBit : 0)),
+		DoorCommand.Convert => this.Enabled ? this : new DoorState(EnabledBit | (stackStone ? StackedStoneBit : 0)),
 		DoorCommand.Remove => new DoorState(0),
 		_ when !this.Enabled => this,
 		DoorCommand.Toggle => new DoorState(this.Value ^ OpenBit),

@@ -25,7 +25,7 @@ internal static class PanelMotion
 		}
 		bool rightHinge = state.Motion == DoorMotion.HingeRight;
 		Vector3 axis;
-		if (kind == PanelKind.Hinge)
+		if (kind == PanelKind.Wall)
 		{
 			pivot = new Vector3(rightHinge ? max.X : min.X, min.Y, (min.Z + max.Z) * .5f);
 			axis = Vector3.UnitY;
