@@ -24,9 +24,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
-
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -39,7 +37,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
         public BaseUnityPlugin Instance { get; set; }
     }
 }
@@ -57,7 +54,7 @@ namespace BepInEx.Bootstrap
             foreach (Type type in assemblies.SelectMany(assembly => assembly.GetTypes()))
             {
                 if (type.GetCustomAttribute<BepInPlugin>() is not BepInPlugin metadata) continue;
-                PluginInfo info = new() { Metadata = metadata };
+                PluginInfo info = new();
                 PluginInfos[metadata.GUID] = info;
                 info.Instance = (BaseUnityPlugin)new GameObject(metadata.Name).AddComponent(type);
             }

@@ -27,7 +27,6 @@ public static class ZDOVars
 
 public readonly record struct ZDOID(long UserID, uint ID)
 {
-    public static ZDOID None => default;
     public bool IsNone() => UserID == 0 && ID == 0;
     public override string ToString() => $"{UserID}:{ID}";
 }

@@ -22,10 +22,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforce, VersionStrictness strictness) { EnforceModOnClients = enforce; EnforceSameVersion = strictness; }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforce, VersionStrictness strictness) { }
     }
 }
 

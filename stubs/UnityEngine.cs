@@ -10,7 +10,7 @@ using N = System.Numerics;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None, E, H, J, K, LeftControl, LeftAlt }
+    public enum KeyCode { E, H, J, K, LeftControl, LeftAlt }
 
     public enum FindObjectsSortMode { None }
 
@@ -53,7 +53,6 @@ namespace UnityEngine
 
         public static implicit operator N.Quaternion(Quaternion q) => new(q.x, q.y, q.z, q.w);
         public static implicit operator Quaternion(N.Quaternion q) => new(q.X, q.Y, q.Z, q.W);
-        public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00}, {w:0.00})";
     }
 
     public struct Bounds
@@ -62,7 +61,6 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * .5f; }
 
-        public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
@@ -95,7 +93,6 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public static float Min(float a, float b) => MathF.Min(a, b);
         public static float Max(float a, float b) => MathF.Max(a, b);
         public static float Abs(float value) => MathF.Abs(value);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Math.Clamp(t, 0f, 1f);

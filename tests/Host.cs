@@ -38,6 +38,29 @@ namespace Secret.Tests
             return piece.gameObject;
         }
 
+        /// <summary>A woodwall at (0, 0, 3) with its hinge added and past the command cooldown.</summary>
+        internal GameObject ConvertedWall()
+        {
+            GameObject wall = Build("woodwall", 0, 0, 3, 2, 2, .2f);
+            Press(wall, KeyCode.LeftAlt, KeyCode.H);
+            Engine.Run(.25f);
+            return wall;
+        }
+
+        internal static ZDO Zdo(GameObject piece) => piece.GetComponent<ZNetView>().GetZDO();
+
+        internal static int State(GameObject piece) => Zdo(piece).GetInt("com.zenmefen.secret.state.v1");
+
+        /// <summary>A ward of another player's around the point.</summary>
+        internal static GameObject ForeignWard(float x, float z)
+        {
+            GameObject ward = new("guard_stone");
+            ward.transform.localPosition = new Vector3(x, 0, z);
+            ward.AddComponent<Piece>().m_creator = 7;
+            ward.AddComponent<PrivateArea>().m_radius = 2;
+            return ward;
+        }
+
         /// <summary>Aims at the target and presses the keys together for one frame.</summary>
         internal void Press(GameObject target, params KeyCode[] keys)
         {
