@@ -16,14 +16,14 @@ internal readonly struct DoorState
 	{
 		// Values outside 0..127, or nonzero values without the enabled bit, collapse to 0. For
 		// example, 6 (open and concealed but not enabled) becomes 0.
-		this.Value = (value >= 0 && value <= 127 && (value == 0 || (value & 1) != 0))
+		this.Value = (value >= 0 && value <= 127 && (value == 0 || (value & EnabledBit) != 0))
 			? value : 0;
 	}
 
-	internal bool Enabled => (this.Value & 1) != 0;
-	internal bool Open => (this.Value & 2) != 0;
-	internal bool Concealed => (this.Value & 4) != 0;
-	internal bool Reverse => (this.Value & 8) != 0;
+	internal bool Enabled => (this.Value & EnabledBit) != 0;
+	internal bool Open => (this.Value & OpenBit) != 0;
+	internal bool Concealed => (this.Value & ConcealedBit) != 0;
+	internal bool Reverse => (this.Value & ReverseBit) != 0;
 	internal bool StackedStone => (this.Value & StackedStoneBit) != 0;
 	/// <summary>
 	/// Motion occupies bits 4 and 5.
