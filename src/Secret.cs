@@ -37,7 +37,7 @@ namespace Secret
             convert = Bind("Convert", KeyCode.H, KeyCode.LeftAlt); remove = Bind("Remove hinge", KeyCode.H, KeyCode.LeftControl, KeyCode.LeftAlt);
             motion = Bind("Cycle motion", KeyCode.J, KeyCode.LeftAlt); reverse = Bind("Reverse swing", KeyCode.J, KeyCode.LeftControl, KeyCode.LeftAlt);
             conceal = Bind("Conceal prompt", KeyCode.K, KeyCode.LeftAlt);
-            harmony = new(Guid); harmony.PatchAll(); Logger.LogInfo("Stoneveil 0.4.4 loaded. Hammer + Alt+H converts a supported piece.");
+            harmony = new(Guid); harmony.PatchAll(); Logger.LogInfo($"Stoneveil {Version} loaded. Hammer + Alt+H converts a supported piece.");
         }
         ConfigEntry<KeyboardShortcut> Bind(string name, KeyCode key, params KeyCode[] modifiers) => Config.Bind("Hammer controls", name, new KeyboardShortcut(key, modifiers), "Used while holding the vanilla hammer and aiming at a supported piece.");
         void Update()
