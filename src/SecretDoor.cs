@@ -195,7 +195,7 @@ namespace Secret
             bool previousSwitch = switchInteraction;
             bool previousOpen = switchOpen;
             bool previousPipeline = switchPipelineReached;
-            ZDOID previousSwitch3D = interactionSwitch;
+            ZDOID previousSwitchId = interactionSwitch;
             switchInteraction = true; switchPipelineReached = false; interactionSwitch = switchId; switchOpen = open;
             try
             {
@@ -209,7 +209,7 @@ namespace Secret
                 }
                 return handled;
             }
-            finally { switchInteraction = previousSwitch; interactionSwitch = previousSwitch3D; switchOpen = previousOpen; switchPipelineReached = previousPipeline; }
+            finally { switchInteraction = previousSwitch; interactionSwitch = previousSwitchId; switchOpen = previousOpen; switchPipelineReached = previousPipeline; }
         }
 
         void ReceiveSwitchCommand(long sender, ZPackage package)
