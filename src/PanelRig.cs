@@ -212,34 +212,34 @@ internal sealed class PanelRig : IDisposable
             return;
         }
         PanelMotion.Evaluate(ToNumerics(Bounds.min), ToNumerics(Bounds.max), kind, state, progress,
-            out System.Numerics.Vector3 origin, out System.Numerics.Quaternion rotation, out System.Numerics.Vector3 lift,
+            out System.Numerics.Vector3 origin, out System.Numerics.Quaternion rotation, out System.Numerics.Vector3 translation,
             nearEdgeHeight, farEdgeHeight);
         Quaternion unityRotation = new(rotation.X, rotation.Y, rotation.Z, rotation.W);
-        Vector3 unityOrigin = new(origin.X, origin.Y, origin.Z), unityLift = new(lift.X, lift.Y, lift.Z);
+        Vector3 unityOrigin = new(origin.X, origin.Y, origin.Z), unityTranslation = new(translation.X, translation.Y, translation.Z);
         foreach (var part in parts)
         {
             if (!part.Target) continue;
-            // Each part rotates about the hinge origin and is then offset by the lift.
-            part.Target.localPosition = unityOrigin + unityRotation * (part.Position - unityOrigin) + unityLift;
+            // Each part rotates about the hinge origin and is then offset by the translation.
+            part.Target.localPosition = unityOrigin + unityRotation * (part.Position - unityOrigin) + unityTranslation;
             part.Target.localRotation = unityRotation * part.Rotation;
         }
     }
 
     internal bool ContainsCharacter()
     {
-        foreach (Collider rigidCollider in root.GetComponentsInChildren<Collider>())
+        foreach (Collider panelCollider in root.GetComponentsInChildren<Collider>())
         {
-            if (!rigidCollider.enabled || rigidCollider.isTrigger)
+            if (!panelCollider.enabled || panelCollider.isTrigger)
             {
                 continue;
             }
-            Bounds b = rigidCollider.bounds;
+            Bounds b = panelCollider.bounds;
             // The 0.01 floor keeps the query box valid for a collider that is flat on one axis.
             Vector3 halfExtents = Vector3.Max(b.extents, Vector3.one * 0.01f);
-            foreach (Collider character in Physics.OverlapBox(b.center, halfExtents, Quaternion.identity,
+            foreach (Collider candidate in Physics.OverlapBox(b.center, halfExtents, Quaternion.identity,
                 Physics.AllLayers, QueryTriggerInteraction.Ignore))
             {
-                if (PanelCollision.Blocks(rigidCollider, character))
+                if (PanelCollision.Blocks(panelCollider, candidate))
                 {
                     return true;
                 }
